@@ -31,8 +31,10 @@ namespace RedistributableUninstaller
 			// this one.
 			PrerequisiteCodeVsName.Clear();
 
+			// A machine without the 32-bit Uninstall key has no 32-bit view to scan, and goes on
+			// to the 64-bit view.
 			appRegistryKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\WOW6432Node\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\");
-			var subKeyNames = appRegistryKey.GetSubKeyNames();
+			var subKeyNames = appRegistryKey?.GetSubKeyNames() ?? new string[0];
 			foreach (var subKeyName in subKeyNames)
 			{
 				if (!string.IsNullOrEmpty(subKeyName))
@@ -59,7 +61,7 @@ namespace RedistributableUninstaller
 			}
 
 			// 64 bit registry
-			appRegistryKey.Close();
+			appRegistryKey?.Close();
 			// Opening the hive with the 64-bit view reaches the native Uninstall key even when
 			// this process runs as 32-bit.
 			var rKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
@@ -88,6 +90,7 @@ namespace RedistributableUninstaller
 				}
 			}
 			appRegistryKey.Close();
+			rKey.Close();
 		}
 
 		private static void ModifyPrerequisite(string uninstallString)
@@ -126,9 +129,12 @@ namespace RedistributableUninstaller
 				uninstall.Start();
 				// Both redirected streams are read to the end, so this call returns only after the
 				// uninstaller has closed its output, keeping packages from uninstalling at the
-				// same time.
+				// same time. Standard output is read alongside standard error, so an uninstaller
+				// that fills its output pipe is not left waiting on it.
+				var stdoutRead = uninstall.StandardOutput.ReadToEndAsync();
 				var stderr = uninstall.StandardError.ReadToEnd();
-				var stdout = uninstall.StandardOutput.ReadToEnd().Replace("\0", "");
+				var stdout = stdoutRead.Result.Replace("\0", "");
+				uninstall.Dispose();
 			}
 			catch (Exception) { }
 		}

@@ -15,11 +15,11 @@ namespace RedistributableUninstaller.Tests
 
 		// The constructor ends the process, so the built program runs as a child under Mono
 		// against the sample registry, in a fresh folder that gets its own uninstall.log.
-		static (int Code, string[] Log) Run(string path)
+		static (int Code, string[] Log) Run(string path, string registry = "registry")
 		{
 			var folder = Directory.CreateTempSubdirectory().FullName;
 			var start = new ProcessStartInfo("mono", Path.Combine(Root, "src/bin/Debug/net48/RedistributableUninstaller.exe")) { WorkingDirectory = folder };
-			start.Environment["MONO_REGISTRY_PATH"] = Path.Combine(Stubs, "registry");
+			start.Environment["MONO_REGISTRY_PATH"] = Path.Combine(Stubs, registry);
 			start.Environment["PATH"] = path;
 			using var process = Process.Start(start);
 			process.WaitForExit();
@@ -62,6 +62,19 @@ namespace RedistributableUninstaller.Tests
 			Assert.Equal(0, code);
 			Assert.Equal(3, log.Length);
 			Assert.DoesNotContain(log, line => line.StartsWith("MsiExec"));
+		}
+
+		[Fact]
+		public void A_machine_without_the_32_bit_key_still_uninstalls_the_64_bit_view()
+		{
+			// The store holds the native Uninstall key alone, with no WOW6432Node key.
+			var registry = Directory.CreateTempSubdirectory().FullName;
+			Directory.CreateDirectory(Path.Combine(registry, "LocalMachine/software"));
+			Directory.CreateSymbolicLink(Path.Combine(registry, "LocalMachine/software/microsoft"), Path.Combine(Stubs, "registry/LocalMachine/software/microsoft"));
+			var (code, log) = Run(Stubs + ":" + Environment.GetEnvironmentVariable("PATH"), registry);
+			Assert.Equal(0, code);
+			Assert.Equal(3, log.Length);
+			Assert.Contains(log, line => line.Contains(@"C:\Other"));
 		}
 	}
 }
