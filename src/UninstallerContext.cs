@@ -132,8 +132,8 @@ namespace RedistributableUninstaller
 				// same time. Standard output is read alongside standard error, so an uninstaller
 				// that fills its output pipe is not left waiting on it.
 				var stdoutRead = uninstall.StandardOutput.ReadToEndAsync();
-				var stderr = uninstall.StandardError.ReadToEnd();
-				var stdout = stdoutRead.Result.Replace("\0", "");
+				uninstall.StandardError.ReadToEnd();
+				stdoutRead.Wait();
 				uninstall.Dispose();
 			}
 			catch (Exception) { }
